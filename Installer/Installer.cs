@@ -38,8 +38,7 @@ internal class Installer : Form {
                 status.Text = "Installation terminée.\n\nLe raccourci Urban Rotor est sur votre Bureau.\nAu démarrage, choisissez votre poste dans l’application.";
                 installed = true; install.Text = "Fermer";
                 if (launch.Checked) {
-                    var start = new ProcessStartInfo(Path.Combine(target, "Urban Rotor.exe")) { UseShellExecute = true };
-                    Process.Start(start);
+                    Process.Start(new ProcessStartInfo(Path.Combine(target, "Urban Rotor.exe")) { UseShellExecute = true });
                 }
             } catch (Exception error) {
                 status.Text = "L’installation n’a pas pu terminer.\n\n" + error.Message;
